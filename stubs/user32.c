@@ -20,6 +20,7 @@ static Display *display(void)
 
 int RegisterWindowMessageW(const uint16_t *name)
 {
+	Display *dpy = display();
 	char utf8[4096] = "", *in = (char *)name, *out = utf8;
 	size_t in_left = 0, out_left = sizeof utf8 - 1;
 	iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
@@ -27,9 +28,9 @@ int RegisterWindowMessageW(const uint16_t *name)
 		in_left += 2;
 	iconv(cd, &in, &in_left, &out, &out_left);
 	iconv_close(cd);
-	if (!display() || !*utf8)
+	if (!dpy || !*utf8)
 		return 0;
-	return 0xC000 | (XInternAtom(display(), utf8, False) & 0x3FFF);
+	return 0xC000 | (XInternAtom(dpy, utf8, False) & 0x3FFF);
 }
 
 /* the process that created window w, as the X-Resource extension tells it; -1 where it can't */
